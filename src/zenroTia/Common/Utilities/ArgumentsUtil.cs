@@ -1,8 +1,9 @@
 using System;
+using LogonSimulator;
 
 namespace zenroTia.Common.Utilities
 {
-    class ArgumentsUtil : ArgumentsStore
+    class ArgumentsUtil : CommandLineParser
     {
         public ArgumentsUtil(String[] args) : base(args)
         {
@@ -16,7 +17,7 @@ namespace zenroTia.Common.Utilities
         {
             get
             {
-                var value = GetValue("Verbose");
+                var value = GetArgument("Verbose");
                 if (string.IsNullOrEmpty(value))
                 {
                     return true;
@@ -33,7 +34,7 @@ namespace zenroTia.Common.Utilities
 
         public string Model {
             get {
-                var value = GetValue("Model");
+                var value = GetArgument("Model");
                 if (string.IsNullOrEmpty(value)) {
                     return "none";
                 }
@@ -45,7 +46,7 @@ namespace zenroTia.Common.Utilities
         {
             get
             {
-                var value = GetValue("ProxyEnabled");
+                var value = GetArgument("ProxyEnabled");
                 if (string.IsNullOrEmpty(value))
                 {
                     return false;
