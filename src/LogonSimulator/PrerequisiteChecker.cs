@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using zenroTia.LogonSimulator.Checks;
 
 namespace LogonSimulator
 {
@@ -37,17 +38,17 @@ namespace LogonSimulator
         proxyEnabled = options.ProxyEnabled;
         PrintHeader();
         Console.Write("\n");
-        Console.WriteLine("Login User: " + SystemProbe.GetLoginUser());
+        Console.WriteLine("Login User: " + ChecksHelper.GetUserWithDomain());
         Console.Write("\n");
-        Console.WriteLine("Session ID: " + SystemProbe.GetSessionId());
+        Console.WriteLine("Session ID: " + ChecksHelper.GetSID());
         Console.Write("\n");
         Console.Write("Local Administrator Privileges for the Login User: ");
-        if (SystemProbe.IsLocalAdministrator())
+        if (ChecksHelper.isUserAdmin())
           WriteSuccess("Enabled", (string) null);
         else
           WriteFailure("Not Enabled", "Action: Please provide local administrator privileges to the login user.");
         Console.Write("Registry Access Permission for the Current User: ");
-        string str = SystemProbe.CheckRegistryAccess();
+        string str = ChecksHelper.CheckRegistryAccess();
         // An empty string from the probe means access is fine; any other value is an error code,
         // with a key path after '~'.
         if (str.Equals(string.Empty))
@@ -66,12 +67,12 @@ namespace LogonSimulator
         }
         Console.Write("Operating System Language: ");
         // Only "en-" cultures pass, e.g. "en-GB"; "de-DE" fails.
-        if (SystemProbe.GetOperatingSystemLanguage().ToLower().StartsWith("en-"))
+        if (ChecksHelper.GetSystemLocale().ToLower().StartsWith("en-"))
           WriteSuccess("Supported", (string) null);
         else
           WriteFailure("Not Supported", "Please provide English version of Windows operating system.");
         Console.Write(".NET Framework: ");
-        List<string> source = SystemProbe.GetInstalledDotNetVersions();
+        List<string> source = ChecksHelper.GetDotNetVersions();
         bool flag = false;
         foreach (string key in source)
         {
@@ -111,9 +112,9 @@ namespace LogonSimulator
         else
           WriteFailure("Not Installed", "Action: Please install .NET Framework 4.5 or above.");
         Console.Write("Chrome Browser: ");
-        if (SystemProbe.IsChromeInstalled())
+        if (ChecksHelper.isChromeBrowserInstalled())
         {
-          if (SystemProbe.GetChromeMajorVersion() >= 116)
+          if (ChecksHelper.GetChromeVersion() >= 116)
             WriteSuccess("Installed", (string) null);
           else
             WriteFailure("Not Installed", "Action: Please upgrade the Chrome Browser to the latest version (v116 or above).");
@@ -123,19 +124,19 @@ namespace LogonSimulator
         Console.Write("Citrix Receiver/Workspace App: ");
         // Receiver is tested before the Online Plugin, so a machine with both is judged only by
         // the Receiver version.
-        if (SystemProbe.IsCitrixReceiverInstalled()) {
-          if (SystemProbe.GetCitrixReceiverMajorVersion() >= 12)
+        if (ChecksHelper.CheckCitrixReceiverInstalled()) {
+          if (ChecksHelper.GetCitrixReceiverVersion() >= 12)
             WriteSuccess("Installed", (string) null);
           else
             WriteFailure("Not Installed", "Action: Please upgrade the Citrix Receiver/Workspace App to the latest version (v12.x or above).");
         }
-        else if (SystemProbe.IsCitrixOnlinePluginInstalled())
+        else if (ChecksHelper.CheckOnlinePluginReceiverInstalled())
           WriteFailure("Installed - Citrix Online Plugin Found", "Action: Please uninstall this Citrix Receiver/Workspace App and install the latest Citrix Receiver/Workspace App from Citrix.com website. Don't install the Citrix Receiver/Workspace Application from Windows Store.");
         else
           WriteFailure("Not Installed", "Action: Please install the latest Citrix Receiver/Workspace App from Citrix.com website. Don't install the Citrix Receiver/Workspace Application from Windows Store.");
 
         Console.Write("ICA Client Registry Settings: ");
-        var result = SystemProbe.CheckCcmRegistryKey();
+        var result = ChecksHelper.CheckCCMRegistryStatus();
 
         // The three ICA checks are chained: each runs only if the one before returned empty, so
         // only the first problem is reported. A non-empty result starting "Value Invalid" means a
@@ -143,11 +144,11 @@ namespace LogonSimulator
         // after '~'.
         if (string.IsNullOrEmpty(result))
         {
-          result = SystemProbe.CheckAllowLiveMonitoring();
+          result = ChecksHelper.CheckAllowLiveMonitoringRegStatus();
           if (string.IsNullOrEmpty(result))
           {
 
-            result = SystemProbe.CheckAllowSimulationApi();
+            result = ChecksHelper.CheckAllowSimulationAPIRegStatus();
             if (string.IsNullOrEmpty(result))
 
               WriteSuccess("Enabled", (string) null);
@@ -182,7 +183,7 @@ namespace LogonSimulator
 
             // statusCode stays 0 when no HTTP response came back, which picks the message without
             // a code.
-            if (SystemProbe.IsUrlReachable(url, out statusCode))
+            if (ChecksHelper.CheckURLStatus(url, out statusCode))
               WriteSuccess("Successful", (string) null);
 
             else if (statusCode != 0)
@@ -310,7 +311,7 @@ namespace LogonSimulator
         Console.WriteLine("Note:");
         Console.WriteLine("-----");
         Console.WriteLine("* If the logon simulation endpoint is a VM, make sure that you run the RDPSessionInteractiveTask.exe on the system from which you launched the RDP session to the VM.");
-        if (SystemProbe.HasChromeGroupPolicies())
+        if (ChecksHelper.HasChromeGroupPolicies())
           Console.WriteLine("* The GPO settings applied on Google Chrome browser may impact the Contoso Logon Simulation.");
       }
       catch

@@ -18,6 +18,8 @@ namespace zenroTia.LogonSimulator.Checks
 
         private static readonly String CCM64BitKey = "Software\\WOW6432Node\\Citrix\\ICA Client\\CCM";
         private static readonly String CCM32BitKey = "Software\\Citrix\\ICA Client\\CCM";
+        public static readonly String[] CitrixReceiverProcesses = {"wfcrun32", "concentr", "redirector", "wfica32", "receiver", "cdviewer", "cpviewer", "ctxcfrui",
+                "ssonsvr", "webhelper", "selfserviceplugin", "cleanup", "ConfigurationWizard" };
 
         public static String GetUserName() {
             String userName = string.Empty;
@@ -202,9 +204,7 @@ namespace zenroTia.LogonSimulator.Checks
             Boolean isProcessRunning = false;
             try
             {
-                String[] processes = {"wfcrun32", "concentr", "redirector", "wfica32", "receiver", "cdviewer", "cpviewer", "ctxcfrui",
-                        "ssonsvr", "webhelper", "selfserviceplugin", "cleanup", "ConfigurationWizard" };
-                
+                String[] processes = CitrixReceiverProcesses;
                 for (int i = 0; i < processes.Length; i++) {
                     Process[] receiverProcessList = null;
                     try
@@ -479,6 +479,24 @@ namespace zenroTia.LogonSimulator.Checks
                 }
             }
             return chromeBrowser;
+        }
+
+        public static Boolean HasChromeGroupPolicies()
+        {
+            try
+            {
+                using (RegistryKey policyKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome"))
+                {
+                    if (policyKey != null && (policyKey.ValueCount > 0 || policyKey.SubKeyCount > 0))
+                    {
+                        return true;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return false;
         }
 
         public static int GetChromeVersion()
