@@ -31,7 +31,7 @@ namespace zenroTia.LogonSimulator.Checks
             }
         }
 
-        private static void KillProcess(string processName)
+        public static void KillProcess(string processName)
         {
             try
             {
