@@ -61,8 +61,9 @@ namespace LogonSimulator
             WriteFailure("Denied", "Action: Please provide read and write permission to access the registry.");
           else
             WriteFailure("Denied", "Please check the registry key " + str.Split('~')[1] + " in the registry.");
-          // Stops the whole run here, so no summary file is written and later checks that read the
-          // registry are skipped.
+          // Stops the whole run here, so later checks that read the registry are skipped, and the
+          // summary file of an earlier run is deleted so that no stale result is left.
+          File.Delete(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "PreCheckSummary.txt"));
           return;
         }
         Console.Write("Operating System Language: ");

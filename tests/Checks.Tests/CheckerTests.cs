@@ -101,6 +101,8 @@ namespace Checks.Tests
         {
             using var machine = new Machine();
             machine.RemoveKey(@"SOFTWARE\Microsoft\Windows");
+            // An earlier run's result must not outlive the denial.
+            File.WriteAllText(Path.Combine(machine.Dir, "PreCheckSummary.txt"), "Success");
             string output = machine.Run(exe, "-Model", "other", "-Verbose", "Yes");
             Assert.Contains("Registry Access Permission for the Current User: Denied", output);
             Assert.Contains(@"Please check the registry key HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows in the registry.", output);

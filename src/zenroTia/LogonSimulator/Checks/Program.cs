@@ -97,8 +97,9 @@ namespace zenroTia.LogonSimulator.Checks
                         // lands in the outer catch.
                         showFailedMsg("Denied", "Please check the registry key " + registryCheckMsg.Split('~')[1] + " in the registry.");
                     }
-                    // A failed registry check ends the run here, so no later check runs and no
-                    // summary file is written.
+                    // A failed registry check ends the run here, so no later check runs, and the
+                    // summary file of an earlier run is deleted so that no stale result is left.
+                    File.Delete(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "PreCheckSummary.txt"));
                     return;
                 }
 
