@@ -222,6 +222,7 @@ namespace zenroTia.LogonSimulator.Checks
                                 break;
                             }
                         }
+                        Array.ForEach(receiverProcessList, receiverProcess => receiverProcess.Dispose());
                     }
                 }
             }
@@ -306,8 +307,9 @@ namespace zenroTia.LogonSimulator.Checks
                 RegistryKey subKey = Registry.LocalMachine.OpenSubKey(ccmSubKeyName, true);
                 if (subKey == null)
                 {
-                    Registry.LocalMachine.CreateSubKey(ccmSubKeyName);
+                    subKey = Registry.LocalMachine.CreateSubKey(ccmSubKeyName);
                 }
+                subKey.Close();
                 subKey = Registry.LocalMachine.OpenSubKey(ccmSubKeyName, true);
 
                 if (subKey != null) {
@@ -455,6 +457,7 @@ namespace zenroTia.LogonSimulator.Checks
                 }
 
                 string[] strSubKeyNames = key.GetSubKeyNames();
+                key.Close();
                 foreach (string browser in strSubKeyNames)
                 {
                     if (browser != null && browser.ToLower().Equals("google chrome"))
@@ -556,9 +559,10 @@ namespace zenroTia.LogonSimulator.Checks
                     return (response.StatusCode == HttpStatusCode.OK);
                 }
             }
-            catch (WebException)
+            catch (WebException e)
             {
-                reponseCode = 0;
+                HttpWebResponse response = e.Response as HttpWebResponse;
+                reponseCode = response != null ? (int)response.StatusCode : 0;
                 return false;
             }
             catch (Exception)
@@ -596,6 +600,7 @@ namespace zenroTia.LogonSimulator.Checks
                                         {
                                             versionStr = (string)innerKey.GetValue("Version", "");
                                             Result.Add(versionStr);
+                                            innerKey.Close();
                                         }
                                     }
                                 }
@@ -603,6 +608,7 @@ namespace zenroTia.LogonSimulator.Checks
                                 {
                                     Result.Add(versionStr);
                                 }
+                                versionKey.Close();
                             }
                         }
                     }
@@ -678,9 +684,11 @@ namespace zenroTia.LogonSimulator.Checks
                                                 }
                                             }
 
+                                            innerKey.Close();
                                         }
                                     }
                                 }
+                                versionKey.Close();
                             }
                         }
                     }

@@ -18,12 +18,14 @@ namespace zenroTia.LogonSimulator.Checks
         {
             try
             {
-                ServiceController service = new ServiceController(serviceName);
-                if (service != null && service.Status == ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController(serviceName))
                 {
-                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-                    service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    if (service != null && service.Status == ServiceControllerStatus.Running)
+                    {
+                        TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                        service.Stop();
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
                 }
             }
             catch
@@ -37,10 +39,14 @@ namespace zenroTia.LogonSimulator.Checks
             {
                 foreach (Process p in Process.GetProcessesByName(processName))
                 {
-                    if (p != null && !p.HasExited)
+                    try
                     {
-                        p.Kill();
+                        if (p != null && !p.HasExited)
+                        {
+                            p.Kill();
+                        }
                     }
+                    catch { }
                 }
             }
             catch
@@ -107,8 +113,9 @@ namespace zenroTia.LogonSimulator.Checks
                 RegistryKey subKey = Registry.LocalMachine.OpenSubKey(GoogleReg, true);
                 if (subKey == null)
                 {
-                    Registry.LocalMachine.CreateSubKey(GoogleReg);
+                    subKey = Registry.LocalMachine.CreateSubKey(GoogleReg);
                 }
+                subKey.Close();
 
                 subKey = Registry.LocalMachine.OpenSubKey(GoogleReg, true);
                 if (subKey != null)
