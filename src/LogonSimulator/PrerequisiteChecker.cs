@@ -40,7 +40,7 @@ namespace LogonSimulator
         Console.Write("\n");
         Console.WriteLine("Login User: " + ChecksHelper.GetUserWithDomain());
         Console.Write("\n");
-        Console.WriteLine("Session ID: " + ChecksHelper.GetSID());
+        Console.WriteLine("Session ID: " + ChecksHelper.GetSessionId());
         Console.Write("\n");
         Console.Write("Local Administrator Privileges for the Login User: ");
         if (ChecksHelper.isUserAdmin())

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.IO;
 using System.Collections.Generic;
-using WindowsSecurity = System.Security.Principal.WindowsIdentity;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Security.Principal;
@@ -25,7 +24,7 @@ namespace zenroTia.LogonSimulator.Checks
             String userName = string.Empty;
             try
             {
-                String csuserName = WindowsSecurity.GetCurrent().Name;
+                String csuserName = WindowsIdentity.GetCurrent().Name;
                 userName = csuserName.Split(new char[] { '\\' })[1];
             }
             catch {
@@ -38,7 +37,7 @@ namespace zenroTia.LogonSimulator.Checks
             String domainName = string.Empty;
             try
             {
-                String csuserName = WindowsSecurity.GetCurrent().Name;
+                String csuserName = WindowsIdentity.GetCurrent().Name;
                 domainName = csuserName.Split(new char[] { '\\' })[0];
             }
             catch
@@ -52,7 +51,7 @@ namespace zenroTia.LogonSimulator.Checks
             String userWithDomain = string.Empty;
             try
             {
-                userWithDomain = WindowsSecurity.GetCurrent().Name;
+                userWithDomain = WindowsIdentity.GetCurrent().Name;
             }
             catch
             {
@@ -61,7 +60,7 @@ namespace zenroTia.LogonSimulator.Checks
             return userWithDomain;
         }
 
-        public static String GetSID() {
+        public static String GetSessionId() {
             String sid = string.Empty;
             try
             {
@@ -78,8 +77,8 @@ namespace zenroTia.LogonSimulator.Checks
             try
             {
                 WindowsIdentity identity = WindowsIdentity.GetCurrent();
-                WindowsPrincipal pricipal = new WindowsPrincipal(identity);
-                Boolean userAdmin = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
+                Boolean userAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
                 if (userAdmin) {
                     return true;
                 }
@@ -159,13 +158,11 @@ namespace zenroTia.LogonSimulator.Checks
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(programFiles86CDViewer);
                     citrixReceiverVersion = versionInfo.FileMajorPart; 
-                    var tempVersion = versionInfo.FileMinorPart;
                 }
                 else if (File.Exists(programFilesX64CDViewer))
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(programFilesX64CDViewer);
                     citrixReceiverVersion = versionInfo.FileMajorPart;
-                    var tempVersion = versionInfo.FileMinorPart;
                 }
             }
             catch
@@ -366,25 +363,25 @@ namespace zenroTia.LogonSimulator.Checks
 
         public static String CheckAllowLiveMonitoringRegStatus()
         {
-            String allowLiveMonitoringRegStatus = GetCMMRegistryValue("AllowLiveMonitoring");
+            String allowLiveMonitoringRegStatus = GetCCMRegistryValue("AllowLiveMonitoring");
             if (allowLiveMonitoringRegStatus != string.Empty) {
                 CreateCCMRegistry();
             }
-            allowLiveMonitoringRegStatus = GetCMMRegistryValue("AllowLiveMonitoring");
+            allowLiveMonitoringRegStatus = GetCCMRegistryValue("AllowLiveMonitoring");
             return allowLiveMonitoringRegStatus;
         }
 
         public static String CheckAllowSimulationAPIRegStatus()
         {
-            String allowSimulationAPIRegStatus = GetCMMRegistryValue("AllowSimulationAPI");
+            String allowSimulationAPIRegStatus = GetCCMRegistryValue("AllowSimulationAPI");
             if (allowSimulationAPIRegStatus != string.Empty) {
                 CreateCCMRegistry();
             }
-            allowSimulationAPIRegStatus = GetCMMRegistryValue("AllowSimulationAPI");
+            allowSimulationAPIRegStatus = GetCCMRegistryValue("AllowSimulationAPI");
             return allowSimulationAPIRegStatus;
         }
 
-        private static String GetCMMRegistryValue(String subKeyName)
+        private static String GetCCMRegistryValue(String subKeyName)
         {
             RegistryKey ccmKey = null;
             String ccmRegCheck = string.Empty;
@@ -471,9 +468,9 @@ namespace zenroTia.LogonSimulator.Checks
             {
                 try
                 {
-                    string chromeFilePath86 = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
-                    string chromeFilePath64 = @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe";
-                    if (File.Exists(chromeFilePath86) || File.Exists(chromeFilePath64))
+                    string chromeFilePath64 = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
+                    string chromeFilePath86 = @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe";
+                    if (File.Exists(chromeFilePath64) || File.Exists(chromeFilePath86))
                     {
                         chromeBrowser = true;
                     }
@@ -522,19 +519,19 @@ namespace zenroTia.LogonSimulator.Checks
 
             if (string.IsNullOrEmpty(chromeVersion))
             {
-                string chromeFilePath86 = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
-                string chromeFilePath64 = @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe";
+                string chromeFilePath64 = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
+                string chromeFilePath86 = @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe";
                 try
                 {
-                    if (File.Exists(chromeFilePath86))
-                    {
-                        chromeVersion = FileVersionInfo.GetVersionInfo(chromeFilePath86).FileVersion;
-                        chromeMajorVersion = FileVersionInfo.GetVersionInfo(chromeFilePath86).FileMajorPart;
-                    }
-                    else if (File.Exists(chromeFilePath64))
+                    if (File.Exists(chromeFilePath64))
                     {
                         chromeVersion = FileVersionInfo.GetVersionInfo(chromeFilePath64).FileVersion;
                         chromeMajorVersion = FileVersionInfo.GetVersionInfo(chromeFilePath64).FileMajorPart;
+                    }
+                    else if (File.Exists(chromeFilePath86))
+                    {
+                        chromeVersion = FileVersionInfo.GetVersionInfo(chromeFilePath86).FileVersion;
+                        chromeMajorVersion = FileVersionInfo.GetVersionInfo(chromeFilePath86).FileMajorPart;
                     }
                 }
                 catch
@@ -544,30 +541,30 @@ namespace zenroTia.LogonSimulator.Checks
             return chromeMajorVersion;
         }
 
-        public static Boolean CheckURLStatus(String Url, out int reponseCode)
+        public static Boolean CheckURLStatus(String url, out int responseCode)
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.Timeout = 60000;
                 request.AllowAutoRedirect = true;
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    reponseCode = (int)response.StatusCode;
+                    responseCode = (int)response.StatusCode;
                     return (response.StatusCode == HttpStatusCode.OK);
                 }
             }
             catch (WebException e)
             {
                 HttpWebResponse response = e.Response as HttpWebResponse;
-                reponseCode = response != null ? (int)response.StatusCode : 0;
+                responseCode = response != null ? (int)response.StatusCode : 0;
                 return false;
             }
             catch (Exception)
             {
-                reponseCode = 0;
+                responseCode = 0;
                 return false;
             }
         }

@@ -68,13 +68,13 @@ namespace zenroTia.LogonSimulator.Checks
 
                 if (isBlocked)
                 {
-                    ReNameFile(fileName, blockedFileName);
-                    ReNameFile(fileName32, blockedFileName32);
+                    RenameFile(fileName, blockedFileName);
+                    RenameFile(fileName32, blockedFileName32);
                 }
                 else
                 {
-                    ReNameFile(blockedFileName, fileName);
-                    ReNameFile(blockedFileName32, fileName32);
+                    RenameFile(blockedFileName, fileName);
+                    RenameFile(blockedFileName32, fileName32);
                 }
             }
             catch (Exception e)
@@ -83,7 +83,7 @@ namespace zenroTia.LogonSimulator.Checks
             }
         }
 
-        public static void ReNameFile(String sourceName, String desName)
+        public static void RenameFile(String sourceName, String desName)
         {
             try
             {

@@ -60,7 +60,7 @@ namespace zenroTia.LogonSimulator.Checks
                 Console.Write("\n");
 
                 // Session ID
-                Console.WriteLine("Session ID: " + ChecksHelper.GetSID());
+                Console.WriteLine("Session ID: " + ChecksHelper.GetSessionId());
                 Console.Write("\n");
                 // Admin
                 Console.Write("Local Administrator Privileges for the Login User: ");
