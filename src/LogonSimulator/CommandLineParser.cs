@@ -10,12 +10,12 @@ namespace LogonSimulator
   {
     private const string DefaultPrefix = "-";
     private readonly string prefix;
-    private Dictionary<string, string> arguments = new Dictionary<string, string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     protected CommandLineParser(string[] args, string prefix)
     {
       // A null or empty prefix falls back to "-".
-      this.prefix = !string.IsNullOrEmpty(prefix) ? prefix : "-";
+      this.prefix = !string.IsNullOrEmpty(prefix) ? prefix : DefaultPrefix;
       if (args == null || args.Length == 0)
         return;
       this.Parse(args);
@@ -23,7 +23,7 @@ namespace LogonSimulator
 
     protected CommandLineParser(string[] args)
     {
-      prefix = "-";
+      prefix = DefaultPrefix;
       if (args == null || args.Length == 0)
         return;
       this.Parse(args);
@@ -43,15 +43,15 @@ namespace LogonSimulator
       for (int index = 0; index < args.Length; ++index)
       {
         string key = string.Empty;
-        string str = string.Empty;
+        string value = string.Empty;
         // A prefixed token that is the last argument has no value and is dropped. A token without
         // the prefix is skipped on its own, so stray words do not shift the pairing.
         if (!string.IsNullOrEmpty(args[index]) && this.IsPrefixed(args[index]) && index + 1 < args.Length)
         {
           key = args[index];
-          str = args[index + 1];
+          value = args[index + 1];
           if (!this.arguments.ContainsKey(key))
-            this.arguments.Add(key, str);
+            this.arguments.Add(key, value);
           // Skips the value token so it is never read as a name, even when it starts with the
           // prefix.
           ++index;
@@ -71,7 +71,7 @@ namespace LogonSimulator
     {
       string key;
       // Returns null when the option is absent.
-      return this.HasArgument(name, out key) ? this.arguments[key] : (string) null;
+      return this.HasArgument(name, out key) ? this.arguments[key] : null;
     }
 
     private bool IsPrefixed(
@@ -106,16 +106,16 @@ namespace LogonSimulator
           foundKey = name;
           return true;
         }
-        string key = this.AddPrefix(name);
-        if (this.arguments.ContainsKey(key))
+        string prefixedKey = this.AddPrefix(name);
+        if (this.arguments.ContainsKey(prefixedKey))
         {
-          foundKey = key;
+          foundKey = prefixedKey;
           return true;
         }
-        string key1 = this.RemovePrefix(name);
-        if (this.arguments.ContainsKey(key1))
+        string unprefixedKey = this.RemovePrefix(name);
+        if (this.arguments.ContainsKey(unprefixedKey))
         {
-          foundKey = key1;
+          foundKey = unprefixedKey;
           return true;
         }
       }

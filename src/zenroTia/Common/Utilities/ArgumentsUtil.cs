@@ -9,7 +9,7 @@ namespace zenroTia.Common.Utilities
         {
         }
 
-        public ArgumentsUtil(String[] args, string keyLeadingPattern) : base(args, keyLeadingPattern)
+        public ArgumentsUtil(String[] args, string prefix) : base(args, prefix)
         {
         }
 
