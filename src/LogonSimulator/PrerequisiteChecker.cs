@@ -19,7 +19,7 @@ namespace LogonSimulator
 
     private static void Main(string[] args)
     {
-      AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
+      AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
       try
       {
         ClearConsole();
@@ -44,23 +44,23 @@ namespace LogonSimulator
         Console.Write("\n");
         Console.Write("Local Administrator Privileges for the Login User: ");
         if (ChecksHelper.isUserAdmin())
-          WriteSuccess("Enabled", (string) null);
+          WriteSuccess("Enabled");
         else
           WriteFailure("Not Enabled", "Action: Please provide local administrator privileges to the login user.");
         Console.Write("Registry Access Permission for the Current User: ");
-        string str = ChecksHelper.CheckRegistryAccess();
+        string registryAccessStatus = ChecksHelper.CheckRegistryAccess();
         // An empty string from the probe means access is fine; any other value is an error code,
         // with a key path after '~'.
-        if (str.Equals(string.Empty))
+        if (registryAccessStatus.Equals(string.Empty))
         {
-          WriteSuccess("Allowed", (string) null);
+          WriteSuccess("Allowed");
         }
         else
         {
-          if (str.StartsWith("NoPermission"))
+          if (registryAccessStatus.StartsWith("NoPermission"))
             WriteFailure("Denied", "Action: Please provide read and write permission to access the registry.");
           else
-            WriteFailure("Denied", "Please check the registry key " + str.Split('~')[1] + " in the registry.");
+            WriteFailure("Denied", "Please check the registry key " + registryAccessStatus.Split('~')[1] + " in the registry.");
           // Stops the whole run here, so later checks that read the registry are skipped, and the
           // summary file of an earlier run is deleted so that no stale result is left.
           File.Delete(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "PreCheckSummary.txt"));
@@ -69,54 +69,54 @@ namespace LogonSimulator
         Console.Write("Operating System Language: ");
         // Only "en-" cultures pass, e.g. "en-GB"; "de-DE" fails.
         if (ChecksHelper.GetSystemLocale().ToLower().StartsWith("en-"))
-          WriteSuccess("Supported", (string) null);
+          WriteSuccess("Supported");
         else
           WriteFailure("Not Supported", "Please provide English version of Windows operating system.");
         Console.Write(".NET Framework: ");
-        List<string> source = ChecksHelper.GetDotNetVersions();
-        bool flag = false;
-        foreach (string key in source)
+        List<string> dotNetVersions = ChecksHelper.GetDotNetVersions();
+        bool dotNet45Installed = false;
+        foreach (string version in dotNetVersions)
         {
-          if (!string.IsNullOrEmpty(key))
+          if (!string.IsNullOrEmpty(version))
           {
             // A part that won't convert stays 0, so "v4" gives 4.0 and is rejected.
-            int num1 = 0;
+            int major = 0;
             try
             {
-              num1 = Convert.ToInt32(key.Split('.')[0]);
+              major = Convert.ToInt32(version.Split('.')[0]);
             }
             catch
             {
             }
-            int num2 = 0;
+            int minor = 0;
             try
             {
-              num2 = Convert.ToInt32(key.Split('.')[1]);
+              minor = Convert.ToInt32(version.Split('.')[1]);
             }
             catch
             {
             }
             // Needs minor >= 5 even when major > 4, so "4.8" passes but a "5.0" entry would not.
-            if (key.StartsWith("4.") || num1 >= 4)
+            if (version.StartsWith("4.") || major >= 4)
             {
-              if (num2 >= 5)
+              if (minor >= 5)
               {
-                flag = true;
+                dotNet45Installed = true;
                 break;
               }
             }
           }
         }
-        // flag stays false for an empty version list.
-        if (flag)
-          WriteSuccess("Installed", (string) null);
+        // dotNet45Installed stays false for an empty version list.
+        if (dotNet45Installed)
+          WriteSuccess("Installed");
         else
           WriteFailure("Not Installed", "Action: Please install .NET Framework 4.5 or above.");
         Console.Write("Chrome Browser: ");
         if (ChecksHelper.isChromeBrowserInstalled())
         {
           if (ChecksHelper.GetChromeVersion() >= 116)
-            WriteSuccess("Installed", (string) null);
+            WriteSuccess("Installed");
           else
             WriteFailure("Not Installed", "Action: Please upgrade the Chrome Browser to the latest version (v116 or above).");
         }
@@ -127,7 +127,7 @@ namespace LogonSimulator
         // the Receiver version.
         if (ChecksHelper.CheckCitrixReceiverInstalled()) {
           if (ChecksHelper.GetCitrixReceiverVersion() >= 12)
-            WriteSuccess("Installed", (string) null);
+            WriteSuccess("Installed");
           else
             WriteFailure("Not Installed", "Action: Please upgrade the Citrix Receiver/Workspace App to the latest version (v12.x or above).");
         }
@@ -152,7 +152,7 @@ namespace LogonSimulator
             result = ChecksHelper.CheckAllowSimulationAPIRegStatus();
             if (string.IsNullOrEmpty(result))
 
-              WriteSuccess("Enabled", (string) null);
+              WriteSuccess("Enabled");
 
             else if (result.StartsWith("Value Invalid"))
               WriteFailure("Not Enabled", "Action: Please change the value to 1 for the key AllowSimulationAPI at the registry key " + result.Split('~')[1]);
@@ -176,7 +176,7 @@ namespace LogonSimulator
         if (model.Equals("free") && !proxyEnabled)
 
         {
-          if (flag)
+          if (dotNet45Installed)
           {
             Console.Write("Contoso Logon Simulator Agent communication with Contoso SaaS Portal: ");
             string url = "https://logonsimulator.contoso.example";
@@ -185,10 +185,10 @@ namespace LogonSimulator
             // statusCode stays 0 when no HTTP response came back, which picks the message without
             // a code.
             if (ChecksHelper.CheckURLStatus(url, out statusCode))
-              WriteSuccess("Successful", (string) null);
+              WriteSuccess("Successful");
 
             else if (statusCode != 0)
-              WriteFailure("Failed - Response Code: " + (object) statusCode, "Action: Please ensure that the Contoso SaaS Portal (" + url + ") is reachable from the logon simulation endpoint. Make ensure there is no proxy configured between the simulation endpoint and SaaS portal.");
+              WriteFailure("Failed - Response Code: " + statusCode, "Action: Please ensure that the Contoso SaaS Portal (" + url + ") is reachable from the logon simulation endpoint. Make ensure there is no proxy configured between the simulation endpoint and SaaS portal.");
 
             else
               WriteFailure("Failed", "Action: Please ensure that the Contoso SaaS Portal (" + url + ") is reachable from the logon simulation endpoint. Make ensure there is no proxy configured between the simulation endpoint and SaaS portal.");
@@ -198,7 +198,7 @@ namespace LogonSimulator
         // change the outcome.
         CleanupHelper.StopSimulationProcesses();
         CleanupHelper.CleanUp(true);
-        bool cleanupComplete = CleanupHelper.IsCleanupComplete();
+        CleanupHelper.IsCleanupComplete();
         // hasFailure is set only by WriteFailure, so warnings never fail the run.
         if (hasFailure)
         {
@@ -213,18 +213,18 @@ namespace LogonSimulator
       }
       catch (Exception ex)
       {
-        Console.WriteLine("Main Exception: " + (object) ex);
+        Console.WriteLine("Main Exception: " + ex);
       }
     }
 
     private static void PrintHeader()
     {
-      string str = "Enterprise";
+      string edition = "Enterprise";
       if (model.Equals("free"))
-        str = "Express";
+        edition = "Express";
       // "free" is shown as Express; any other model, including the default "none", is shown as
       // Enterprise.
-      Console.Write("--------------------------------------------------------------------------\nContoso " + str + " Logon Simulator for Citrix – Prerequisites Check for Chrome\n--------------------------------------------------------------------------\n");
+      Console.Write("--------------------------------------------------------------------------\nContoso " + edition + " Logon Simulator for Citrix – Prerequisites Check for Chrome\n--------------------------------------------------------------------------\n");
     }
 
     /// <summary>
