@@ -201,12 +201,11 @@ namespace zenroTia.LogonSimulator.Checks
             Boolean isProcessRunning = false;
             try
             {
-                String[] processes = CitrixReceiverProcesses;
-                for (int i = 0; i < processes.Length; i++) {
+                for (int i = 0; i < CitrixReceiverProcesses.Length; i++) {
                     Process[] receiverProcessList = null;
                     try
                     {
-                        receiverProcessList = Process.GetProcessesByName(processes[i]);
+                        receiverProcessList = Process.GetProcessesByName(CitrixReceiverProcesses[i]);
                     }
                     catch {
 
@@ -310,8 +309,8 @@ namespace zenroTia.LogonSimulator.Checks
                 subKey = Registry.LocalMachine.OpenSubKey(ccmSubKeyName, true);
 
                 if (subKey != null) {
-                    subKey.SetValue("AllowLiveMonitoring", Convert.ToDecimal(1), RegistryValueKind.DWord);
-                    subKey.SetValue("AllowSimulationAPI", Convert.ToDecimal(1), RegistryValueKind.DWord);
+                    subKey.SetValue("AllowLiveMonitoring", 1, RegistryValueKind.DWord);
+                    subKey.SetValue("AllowSimulationAPI", 1, RegistryValueKind.DWord);
                     subKey.Close();
                     return true;
                 }

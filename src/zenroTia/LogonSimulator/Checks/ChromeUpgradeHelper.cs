@@ -120,9 +120,9 @@ namespace zenroTia.LogonSimulator.Checks
                 subKey = Registry.LocalMachine.OpenSubKey(GoogleReg, true);
                 if (subKey != null)
                 {
-                    subKey.SetValue("AutoUpdateCheckPeriodMinutes", Convert.ToDecimal(0), RegistryValueKind.DWord);
-                    subKey.SetValue("DisableAutoUpdateChecksCheckboxValue", Convert.ToDecimal(1), RegistryValueKind.DWord);
-                    subKey.SetValue("UpdateDefault", Convert.ToDecimal(0), RegistryValueKind.DWord);
+                    subKey.SetValue("AutoUpdateCheckPeriodMinutes", 0, RegistryValueKind.DWord);
+                    subKey.SetValue("DisableAutoUpdateChecksCheckboxValue", 1, RegistryValueKind.DWord);
+                    subKey.SetValue("UpdateDefault", 0, RegistryValueKind.DWord);
                     subKey.Close();
                     return true;
                 }

@@ -156,7 +156,7 @@ namespace zenroTia.LogonSimulator.Checks
                 // The first branch needs both 3.5 and a 4-or-later framework. When both are
                 // missing, only the 3.5 message is shown, and the 4.0 message appears only once
                 // 3.5 is present.
-                if(is35Available && isDotnet4UpAvailable != false)
+                if(is35Available && isDotnet4UpAvailable)
                 {
                     showSuccessMsg("Installed");
                 }
